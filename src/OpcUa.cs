@@ -39,6 +39,7 @@ namespace Connection.OPCUA
             }
             catch (Exception)
             {
+                OpcClient = null;
                 return null;
             }
             OpcSub = new Sub(OpcClient);
@@ -60,6 +61,7 @@ namespace Connection.OPCUA
             }
             catch (Exception)
             {
+                OpcClient = null;
                 return null;
             }
             return OpcClient;
