@@ -64,6 +64,7 @@ namespace Connection.OPCUA
                 OpcClient = null;
                 return null;
             }
+            OpcSub = new Sub(OpcClient);
             return OpcClient;
         }
 
@@ -139,6 +140,7 @@ namespace Connection.OPCUA
             {
                 // Removes every subscription added through Listen on this instance.
                 _session.RemoveSubscriptions(_subs);
+                _subs.Clear();
             }
         }
     }

@@ -37,6 +37,7 @@ public class OpcUaTests
     {
         Assert.Null(await OpcUa.ConnectOpcServer("opc.tcp://other:4840", null));
         Assert.NotNull((await OpcUa.ConnectOpcServer(Url, null)).Session);
+        Assert.Same(OpcUa.OpcClient, OpcUa.OpcSub.Client);
     }
 
     [Fact]
